@@ -1,4 +1,4 @@
-using RenretixSDK;
+using ZabotaSDK;
 using System;
 using System.Timers;
 

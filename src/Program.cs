@@ -123,8 +123,7 @@ namespace RenlaZo {
 
         /// <summary>
         /// Every table of one run goes into a single zip named by StartWorkTime to the minute.
-        /// Later tables reopen the same archive and add to it. SaveHistory defaults to true, but
-        /// GetSetttingsBoolValue ignores that default.
+        /// Later tables reopen the same archive and add to it. SaveHistory defaults to true.
         /// </summary>
         public void SaveToBackup(DataTable table) {
             if (!Core.GetSetttingsBoolValue("Integration", "SaveHistory", true)) {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RenlaZo.SDK;
-using RenretixSDK.IO;
-using RenretixSDK.Models;
+using ZabotaSDK.IO;
+using ZabotaSDK.Models;
 
 namespace RenlaZo
 {
@@ -63,13 +63,13 @@ namespace RenlaZo
             }
 
             var scriptTypes = bank.Entities.Where(x => x.Name.Equals(_ScriptsBankName)).First().ScriptTypes;
-            if (scriptTypes.Where(x => x.Type == RenretixSDK.Models.ScriptType.ScriptTypeEnum.MainScript).Count() == 0)
+            if (scriptTypes.Where(x => x.Type == ZabotaSDK.Models.ScriptType.ScriptTypeEnum.MainScript).Count() == 0)
             {
                 // A bank without a main script type yields no scripts rather than failing.
                 return new List<Script>();
             }
 
-            return scriptTypes.Where(x => x.Type == RenretixSDK.Models.ScriptType.ScriptTypeEnum.MainScript).First().Scripts.Where(x => x.Enabled).ToList();
+            return scriptTypes.Where(x => x.Type == ZabotaSDK.Models.ScriptType.ScriptTypeEnum.MainScript).First().Scripts.Where(x => x.Enabled).ToList();
         }
     }
 }

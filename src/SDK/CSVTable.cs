@@ -187,13 +187,12 @@ namespace RenlaZo.SDK
         }
 
         /// <summary>
-        /// Writes with StreamWriter's default UTF-8 encoding, while LoadFromStream decodes as 1251,
-        /// so non-ASCII characters in the source string do not round-trip unchanged.
+        /// Writes code page 1251, the encoding LoadFromStream decodes.
         /// </summary>
         private Stream GenerateStreamFromString(string s)
         {
             MemoryStream stream = new MemoryStream();
-            StreamWriter writer = new StreamWriter(stream);
+            StreamWriter writer = new StreamWriter(stream, Encoding.GetEncoding(1251));
             writer.Write(s);
             writer.Flush();
             stream.Position = 0;

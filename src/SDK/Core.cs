@@ -154,10 +154,13 @@ namespace RenlaZo.SDK {
         }
 
         /// <summary>
-        /// defaultValue is never used. The result is whatever ReadBoolean returns for a missing
-        /// key.
+        /// An empty or missing value falls back to defaultValue.
         /// </summary>
         public bool GetSetttingsBoolValue(string section, string parameter, bool defaultValue) {
+            if (_iniFile.Read(parameter, section).Equals(string.Empty)) {
+                return defaultValue;
+            }
+
             return _iniFile.ReadBoolean(parameter, section);
         }
 
@@ -322,11 +325,8 @@ namespace RenlaZo.SDK {
 
             for (int rowId = 0; rowId < data.Count; rowId++) {
                 var row = result.NewRow();
-                // The attributes run twice per row. The second pass changes phones that are
-                // already formatted: "79123456789" goes back through BeautifyPhoneNumber.
                 ApplyZabotaAttributes(data[rowId]);
                 properties = data[rowId].GetType().GetProperties();
-                ApplyZabotaAttributes(data[rowId]);
                 for (int columnId = 0; columnId < properties.Length; columnId++) {
                     var property = properties[columnId];
                     string key = property.Name;
@@ -427,7 +427,6 @@ namespace RenlaZo.SDK {
                 var row = result.AddRow();
                 ApplyZabotaAttributes(data[rowId]);
                 properties = data[rowId].GetType().GetProperties();
-                ApplyZabotaAttributes(data[rowId]);
                 for (int columnId = 0; columnId < properties.Length; columnId++) {
                     var property = properties[columnId];
                     string key = property.Name;
