@@ -32,7 +32,8 @@ namespace ZabotaSDK.Data {
         private static string GetColumnType(Type type) {
             if (type == typeof(int) || type == typeof(short) || type == typeof(byte)) return "int";
             if (type == typeof(long)) return "integer";
-            if (type == typeof(double) || type == typeof(float)) return "real";
+            if (type == typeof(double)) return "double";
+            if (type == typeof(float)) return "real";
             if (type == typeof(decimal)) return "decimal";
             if (type == typeof(bool)) return "boolean";
             if (type == typeof(DateTime)) return "datetime";
