@@ -8,6 +8,7 @@ using ZabotaSDK.Transformers;
 using Xunit;
 
 namespace RenlaZo.Tests {
+    [Collection("Core log")]
     public class CacheTests {
         private static DataTable Rows(params object[][] rows) {
             var table = new DataTable();

@@ -6,6 +6,8 @@ using ZabotaSDK.Attributes;
 using Xunit;
 
 namespace RenlaZo.Tests {
+    // Cores in one process share the day's log file, so these tests do not run side by side.
+    [Collection("Core log")]
     public class RulesTests {
         public static Core CoreWith(string ini) {
             string path = Path.GetTempFileName();
