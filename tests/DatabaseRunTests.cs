@@ -49,13 +49,26 @@ namespace RenlaZo.Tests {
             }
         }
 
+        private static bool Accepts(int port) {
+            try {
+                new TcpClient("127.0.0.1", port).Close();
+                return true;
+            }
+            catch (SocketException) {
+                return false;
+            }
+        }
+
         private static void WithServer(RunFolder run, Action<int, string> action) {
             string database = Path.Combine(run.Dir, "zabota.db");
             run.Sqlite(File.ReadAllText(Path.Combine(RunFolder.BuildDir, "zabota.sql")), database);
             int port = FreePort();
             using (var server = run.Start("mono", "\"" + Path.Combine(RunFolder.BuildDir, "TdsServer.exe") + "\" " + port + " \"" + database + "\"")) {
                 try {
-                    Thread.Sleep(1500);
+                    var watch = Stopwatch.StartNew();
+                    while (!Accepts(port) && watch.Elapsed < TimeSpan.FromSeconds(30)) {
+                        Thread.Sleep(200);
+                    }
                     action(port, database);
                 }
                 finally {
