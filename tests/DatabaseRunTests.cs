@@ -29,16 +29,20 @@ namespace RenlaZo.Tests {
             }
         }
 
+        private static void WaitFor(Func<bool> condition, int seconds) {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(seconds)) {
+                Thread.Sleep(200);
+            }
+        }
+
         /// <summary>Starts the program in database mode and waits for a line in its log.</summary>
         private static string RunUntil(RunFolder run, int port, string line) {
             run.Ini("Integration", "DirectWriteToZabotaDatabase", "true");
             run.Ini("ZabotaDatabase", "Hostname", "127.0.0.1," + port);
             using (var program = run.Start("mono", "RenlaZo.exe")) {
                 try {
-                    var watch = Stopwatch.StartNew();
-                    while (!run.Log().Contains(line) && watch.Elapsed < TimeSpan.FromSeconds(90)) {
-                        Thread.Sleep(200);
-                    }
+                    WaitFor(() => run.Log().Contains(line), 90);
                     Thread.Sleep(500);
                     Assert.Contains(line, run.Log());
                     return run.Log();
@@ -65,10 +69,7 @@ namespace RenlaZo.Tests {
             int port = FreePort();
             using (var server = run.Start("mono", "\"" + Path.Combine(RunFolder.BuildDir, "TdsServer.exe") + "\" " + port + " \"" + database + "\"")) {
                 try {
-                    var watch = Stopwatch.StartNew();
-                    while (!Accepts(port) && watch.Elapsed < TimeSpan.FromSeconds(30)) {
-                        Thread.Sleep(200);
-                    }
+                    WaitFor(() => Accepts(port), 30);
                     action(port, database);
                 }
                 finally {

@@ -24,7 +24,7 @@ namespace RenlaZo.Tests {
             Sqlite(File.ReadAllText(Path.Combine(BuildDir, "mis.sql")));
         }
 
-        /// <summary>Runs SQL on the run folder's MIS database with the sqlite3 command.</summary>
+        /// <summary>Runs SQL with the sqlite3 command on a database of the run folder, by default the MIS.</summary>
         public void Sqlite(string sql, string database = "mis.db") {
             Exec("sqlite3", database, sql, 60000);
         }
