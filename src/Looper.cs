@@ -27,7 +27,7 @@ namespace RenlaZo
         private bool _canLoop;
 
         private ICore _core;
-        private bool _isBusy;
+        private int _isBusy;
 
         public DateTime ExecuteDateTime
         {
@@ -111,14 +111,13 @@ namespace RenlaZo
         private void OnTimeEvent(System.Object source, ElapsedEventArgs e)
         {
             // Skips a tick while the previous one is still running, so handlers do not overlap.
-            if (_isBusy)
+            if (System.Threading.Interlocked.Exchange(ref _isBusy, 1) == 1)
             {
                 _core.WriteLog("Can't execute looper. Looper now is busy");
                 return;
             }
             try
             {
-                _isBusy = true;
                 ExecuteDateTime = DateTime.Now;
                 try
                 {
@@ -140,7 +139,7 @@ namespace RenlaZo
             }
             finally
             {
-                _isBusy = false;
+                _isBusy = 0;
             }
 
         }

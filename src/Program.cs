@@ -139,17 +139,18 @@ namespace RenlaZo {
 
             // An existing archive is read so earlier entries are kept. AddEntry throws if a table
             // with the same name is added twice in one run.
-            var zip = File.Exists(filePath) ? ZipFile.Read(filePath) : new ZipFile();
-            zip.Password = "ZIP_PASSWORD_PLACEHOLDER";
-            
-            using (MemoryStream memoryStream = new MemoryStream()) {
-                ConvertDataTableToCSV(table).SaveToStream(memoryStream, ';');
-                memoryStream.Position = 0;
+            using (var zip = File.Exists(filePath) ? ZipFile.Read(filePath) : new ZipFile()) {
+                zip.Password = "ZIP_PASSWORD_PLACEHOLDER";
 
-                // Save must run inside the using block, because AddEntry reads the stream only
-                // when the archive is written.
-                zip.AddEntry(table.TableName + ".txt", memoryStream);
-                zip.Save(filePath);
+                using (MemoryStream memoryStream = new MemoryStream()) {
+                    ConvertDataTableToCSV(table).SaveToStream(memoryStream, ';');
+                    memoryStream.Position = 0;
+
+                    // Save must run inside the using block, because AddEntry reads the stream only
+                    // when the archive is written.
+                    zip.AddEntry(table.TableName + ".txt", memoryStream);
+                    zip.Save(filePath);
+                }
             }
 
             GC.Collect();
@@ -429,8 +430,8 @@ namespace RenlaZo {
         }
 
         /// <summary>
-        /// If InitializeApplication throws before Core is set, both the catch and the finally will
-        /// throw on a null Core.
+        /// If InitializeApplication throws before Core is set, there is no log, and the error is
+        /// thrown on as it is.
         /// </summary>
         public void Execute() {
             try {
@@ -440,11 +441,12 @@ namespace RenlaZo {
                 InitializeLooper();
             }
             catch (Exception e) {
+                if (Core == null) throw;
                 Core.WriteLog("Фатальная ошибка. Детали: " + e.Message);
                 Core.WriteLog(e.StackTrace);
             }
             finally {
-                Core.Dispose();
+                Core?.Dispose();
             }
         }
 

@@ -69,9 +69,10 @@ namespace RenlaZo.Tests {
         [Fact]
         public void CsvTableLoadsQuotedCyrillicAndStopsAtABadRow() {
             var table = new CSVTable();
-            Assert.True(table.LoadFromString("имя;заметка\n\"Ли; Энн\";Пётр\n", ';'));
+            Assert.True(table.LoadFromString("имя;заметка\n\"Ли; Энн\";Пётр\nАнна;\n", ';'));
             Assert.Equal("Ли; Энн", table.GetRow(0).Get("имя"));
             Assert.Equal("Пётр", table.GetRow(0).Get("ЗАМЕТКА"));
+            Assert.Equal("", table.GetRow(1).Get("заметка"));
 
             var bad = new CSVTable();
             Assert.False(bad.LoadFromString("a;b\n1;2\n3\n4;5", ';'));
@@ -88,11 +89,25 @@ namespace RenlaZo.Tests {
             row.Add("Flag", true);
             row.Add("Sum", 12.50m);
             row.Add("Date", new DateTime(2021, 3, 5, 7, 4, 9));
+            table.AddRow().Add("Text", "only");
 
             var stream = new MemoryStream();
             table.SaveToStream(stream, ';');
-            Assert.Equal("'Text';'Empty';'Flag';'Sum';'Date'\n'Its  Пётр';'NULL';'1';'12.50';'2021-03-05 07:04:09'\n",
-                RunFolder.Cp1251.GetString(stream.ToArray()).Replace("\r\n", "\n"));
+            string saved = "'Text';'Empty';'Flag';'Sum';'Date'\n'Its  Пётр';'NULL';'1';'12.50';'2021-03-05 07:04:09'\n" +
+                "'only';'NULL';'NULL';'NULL';'NULL'\n";
+            Assert.Equal(saved, RunFolder.Cp1251.GetString(stream.ToArray()).Replace("\r\n", "\n"));
+
+            string directory = CSVTable.DefaultSaveDirectory;
+            CSVTable.DefaultSaveDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            try {
+                table.SaveToFile("t.csv");
+                table.SaveToFile("t.csv", true);
+                Assert.Equal(saved + saved, File.ReadAllText(Path.Combine(CSVTable.DefaultSaveDirectory, "t.csv"), RunFolder.Cp1251).Replace("\r\n", "\n"));
+            }
+            finally {
+                Directory.Delete(CSVTable.DefaultSaveDirectory, true);
+                CSVTable.DefaultSaveDirectory = directory;
+            }
         }
 
         [Theory]
@@ -105,6 +120,20 @@ namespace RenlaZo.Tests {
         public void WorkTimeCheckerMatchesTheWindow(int sh, int sm, int eh, int em, int h, int m, bool expected) {
             Assert.Equal(expected, WorkTimeChecker.IsMatch(new DateTime(2026, 1, 1, h, m, 0),
                 new DateTime(2020, 1, 1, sh, sm, 0), new DateTime(2020, 1, 1, eh, em, 0)));
+        }
+
+        [Fact]
+        public void WorkTimeFromTheConfigTableFallsBackToItsDefault() {
+            var config = ZabotaDatabase.ZabotaDatabaseConfig.GetInstance();
+            config["worktimestart"] = "7:30";
+            config["worktimeend"] = "late";
+            try {
+                Assert.Equal(new TimeSpan(7, 30, 0), config.WorkTimeStart.TimeOfDay);
+                Assert.Equal(new TimeSpan(21, 0, 0), config.WorkTimeEnd.TimeOfDay);
+            }
+            finally {
+                config.Clear();
+            }
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace RenlaZo.SDK {
         }
 
         public object this[string column] {
-            get => _keyValuesMap[column];
+            get => _keyValuesMap.TryGetValue(column, out var value) ? value : null;
             set => _keyValuesMap[column] = value;
         }
     }

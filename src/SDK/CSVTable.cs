@@ -87,8 +87,8 @@ namespace RenlaZo.SDK
 
         /// <summary>
         /// Splits one line on spliter, treating double quotes as toggles: a spliter inside quotes
-        /// is kept, and the quote characters themselves are dropped. A trailing empty field is not
-        /// added, so "a;b;" yields two fields, not three.
+        /// is kept, and the quote characters themselves are dropped. A trailing empty field is
+        /// kept, so "a;b;" yields three fields; an empty line yields none.
         /// </summary>
         private string[] GetInQuotesData(string data, char spliter)
         {
@@ -110,9 +110,7 @@ namespace RenlaZo.SDK
                     s += clone[i];
                 }
             }
-            // Because an empty last field is dropped, a data row ending in an empty value has one
-            // field fewer than the header and fails the length check in LoadFromStream.
-            if (s != "")
+            if (s != "" || newLine.Count > 0)
             {
                 newLine.Add(s);
             }
@@ -316,15 +314,15 @@ namespace RenlaZo.SDK
 
         /// <summary>
         /// The file always goes into DefaultSaveDirectory, which is relative to the current working
-        /// directory and created if absent. FileMode.Create overwrites the file; append does not
-        /// change this. The separator is always ';'.
+        /// directory and created if absent. The file is overwritten, or added to when append is
+        /// set. The separator is always ';'.
         /// </summary>
         public bool SaveToFile(string fileName, bool append)
         {
             System.IO.Directory.CreateDirectory(DefaultSaveDirectory);
             fileName = DefaultSaveDirectory+"\\"+fileName;
 
-            using (FileStream fileStream = new FileStream(fileName, System.IO.FileMode.Create))
+            using (FileStream fileStream = new FileStream(fileName, append ? System.IO.FileMode.Append : System.IO.FileMode.Create))
             {
                 return SaveToStream(fileStream, ';');
             }

@@ -294,11 +294,8 @@ namespace RenlaZo.SDK {
                 string columnName = key;
                 bool noSerialize = false;
                 for (int i = 0; i < attrs.Length; i++) {
-                    // The break means a ZabotaNoSerialize attribute listed after a ZabotaProperty
-                    // is never seen, so the property is still serialized.
                     if (attrs[i] is ZabotaSDK.Attributes.ZabotaProperty) {
                         columnName = ((ZabotaProperty) attrs[i]).Name;
-                        break;
                     }
 
                     if (attrs[i] is ZabotaSDK.Attributes.ZabotaNoSerialize) {
@@ -368,7 +365,6 @@ namespace RenlaZo.SDK {
                 for (int i = 0; i < attrs.Length; i++) {
                     if (attrs[i] is ZabotaSDK.Attributes.ZabotaProperty) {
                         columnName = ((ZabotaProperty) attrs[i]).Name;
-                        break;
                     }
 
                     if (attrs[i] is ZabotaSDK.Attributes.ZabotaNoSerialize) {
@@ -407,7 +403,6 @@ namespace RenlaZo.SDK {
                 for (int i = 0; i < attrs.Length; i++) {
                     if (attrs[i] is ZabotaSDK.Attributes.ZabotaProperty) {
                         columnName = ((ZabotaProperty) attrs[i]).Name;
-                        break;
                     }
 
                     if (attrs[i] is ZabotaSDK.Attributes.ZabotaNoSerialize) {

@@ -31,10 +31,10 @@ namespace RenlaZo.ZabotaDatabase
                 {
                     foreach (var fmt in TimeFormats)
                     {
-                        // TryParseExact sets d to DateTime.MinValue when it fails, so if no format
-                        // matches, the result is midnight on MinValue, not the 08:00 default.
-                        if (DateTime.TryParseExact(this["worktimestart"], fmt, null, System.Globalization.DateTimeStyles.None, out d))
+                        // An unparsable value keeps the 08:00 default.
+                        if (DateTime.TryParseExact(this["worktimestart"], fmt, null, System.Globalization.DateTimeStyles.None, out DateTime parsed))
                         {                            
+                            d = parsed;
                             break;
                         }
                     }
@@ -55,10 +55,10 @@ namespace RenlaZo.ZabotaDatabase
                 {
                     foreach (var fmt in TimeFormats)
                     {
-                        // As with the start time, an unparsable value gives MinValue rather than
-                        // the 21:00 default.
-                        if (DateTime.TryParseExact(this["worktimeend"], fmt, null, System.Globalization.DateTimeStyles.None, out d))
+                        // As with the start time, an unparsable value keeps the 21:00 default.
+                        if (DateTime.TryParseExact(this["worktimeend"], fmt, null, System.Globalization.DateTimeStyles.None, out DateTime parsed))
                         {
+                            d = parsed;
                             break;
                         }
                     }            

@@ -110,6 +110,7 @@ namespace RenlaZo.ZabotaDatabase
                         {
                             core.WriteLog("Не удалось выполнить откат. Причина: {0}", sqlEx.Message);
                         }
+                        throw;
                     }
 
                     //проверить, есть ли запрос для выполнения
@@ -117,8 +118,7 @@ namespace RenlaZo.ZabotaDatabase
                     {
                         core.WriteLog("Выполнение дополнительных задач: " + ExecAfterText);
                         cmd.CommandText = ExecAfterText;
-                        // Unlike the replace step, an exception here is not caught and propagates
-                        // to the caller.
+                        // As with the replace step, an exception here propagates to the caller.
                         cmd.ExecuteNonQuery();
 
                         core.WriteLog("Выполнение дополнительных задач завершено успешно");
@@ -227,11 +227,11 @@ namespace RenlaZo.ZabotaDatabase
                             if (r == 0) _Core.WriteLog(string.Format("Преобразование типов {0} в {1} столбца {2}", type1, type2, columnName));
                         }
 
-                        if (val is string)
+                        if (val is string && columnMap[columnName].Length >= 0)
                         {
                             string s = (string)val;
-                            // Strings are cut to the destination length. MaxLength is -1 for some
-                            // types, and a negative length would make Substring throw.
+                            // Strings are cut to the destination length. MaxLength is -1 for
+                            // columns without a length, and those are not cut.
                             val = s.Substring(0, Math.Min(s.Length, columnMap[columnName].Length));
                         }
 
