@@ -160,7 +160,7 @@ namespace RenlaZo {
         /// Subscribed to Core.OnExportTableListener. Table plugins run first and may change the
         /// table before it is backed up and written.
         /// </summary>
-        public void ExportTableListener(DataTable table, bool addTmpPrefix, bool clearExistTable) {
+        public void ExportTableListener(DataTable table, bool addTmpPostfix, bool clearExistTable) {
             foreach (var plugin in _tablePlugins) {
                 plugin.Execute(Core, table);
             }
@@ -170,7 +170,7 @@ namespace RenlaZo {
             if (DirectWriteToZabotaDatabase) {
                 Core.WriteLog("Сохранение в базу данных");
                 ExporterTableToZabota exporter = new ExporterTableToZabota(Core);
-                exporter.Export(table, addTmpPrefix, clearExistTable);
+                exporter.Export(table, addTmpPostfix, clearExistTable);
             }
             else {
                 Core.WriteLog("Сохранение в CSV");

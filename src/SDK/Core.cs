@@ -25,8 +25,7 @@ namespace RenlaZo.SDK {
         private DateTime _logFileDate;
 
         /// <summary>
-        /// The second parameter is named addTmpPostfix here and addTmpPrefix in Program. It is the
-        /// same flag.
+        /// addTmpPostfix loads the table into its "_tmp" namesake.
         /// </summary>
         public delegate void ExportTableListener(DataTable table, bool addTmpPostfix, bool clearExistTable);
         public ExportTableListener OnExportTableListener;
