@@ -37,10 +37,10 @@ namespace RenlaZo {
         /// matches, so an empty Modules folder gives empty lists rather than an error.
         /// </summary>
         [ImportMany]
-        public List<ZabotaSDK.IPlugin> _plugins { get; set; }
+        public List<ZabotaSDK.IPlugin> Plugins { get; set; }
 
         [ImportMany]
-        public List<ZabotaSDK.IPluginTable> _tablePlugins { get; set; }
+        public List<ZabotaSDK.IPluginTable> TablePlugins { get; set; }
 
         private Core Core { get; set; }
 
@@ -55,8 +55,8 @@ namespace RenlaZo {
         /// InitializeApplication first.
         /// </summary>
         public void InitializePlugins() {
-            _plugins = new List<IPlugin>();
-            _tablePlugins = new List<IPluginTable>();
+            Plugins = new List<IPlugin>();
+            TablePlugins = new List<IPluginTable>();
 
             // BaseDirectory ends with a separator, so GetDirectoryName returns the exe folder
             // itself rather than its parent.
@@ -69,13 +69,13 @@ namespace RenlaZo {
             // ComposeParts replaces the two lists created above with the discovered parts.
             container.ComposeParts(this);
 
-            Core.WriteLog($"Доступны расширения {_plugins.Count}");
-            foreach (var plugin in _plugins) {
+            Core.WriteLog($"Доступны расширения {Plugins.Count}");
+            foreach (var plugin in Plugins) {
                 Core.WriteLog(plugin.Name);
             }
 
-            Core.WriteLog($"Доступны следующие расширения таблиц {_tablePlugins.Count}");
-            foreach (var plugin in _tablePlugins) {
+            Core.WriteLog($"Доступны следующие расширения таблиц {TablePlugins.Count}");
+            foreach (var plugin in TablePlugins) {
                 Core.WriteLog(plugin.Name);
             }
         }
@@ -161,7 +161,7 @@ namespace RenlaZo {
         /// table before it is backed up and written.
         /// </summary>
         public void ExportTableListener(DataTable table, bool addTmpPostfix, bool clearExistTable) {
-            foreach (var plugin in _tablePlugins) {
+            foreach (var plugin in TablePlugins) {
                 plugin.Execute(Core, table);
             }
 
@@ -183,16 +183,16 @@ namespace RenlaZo {
         /// the loop stops and returns null, so later plugins of the same type are never tried.
         /// </summary>
         private IPlugin GetIntegrationPlugin(string integrationType) {
-            for (int i = 0; i < _plugins.Count; i++) {
-                if (_plugins[i].Type.ToLower().Equals(integrationType.ToLower())) {
-                    Core.WriteLog($"Модуль найден {_plugins[i].Name}");
+            for (int i = 0; i < Plugins.Count; i++) {
+                if (Plugins[i].Type.ToLower().Equals(integrationType.ToLower())) {
+                    Core.WriteLog($"Модуль найден {Plugins[i].Name}");
                     Core.WriteLog("Инициализация модуля");
-                    if (!_plugins[i].Initialize(Core)) {
-                        Core.WriteLog($"Не удалось инициализировать плагин: {_plugins[i].Name}");
+                    if (!Plugins[i].Initialize(Core)) {
+                        Core.WriteLog($"Не удалось инициализировать плагин: {Plugins[i].Name}");
                         break;
                     }
 
-                    return _plugins[i];
+                    return Plugins[i];
                 }
             }
 
