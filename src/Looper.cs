@@ -108,7 +108,7 @@ namespace RenlaZo
             SetTimer();
         }
 
-        private void OnTimeEvent(System.Object source, ElapsedEventArgs e)
+        private void OnTimeEvent(object source, ElapsedEventArgs e)
         {
             // Skips a tick while the previous one is still running, so handlers do not overlap.
             if (System.Threading.Interlocked.Exchange(ref _isBusy, 1) == 1)

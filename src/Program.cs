@@ -110,7 +110,7 @@ namespace RenlaZo {
 
             // The second placeholder prints DataTable.ToString(), which is normally the TableName,
             // not a path.
-            Core.WriteLog($"Сохранение таблицы {table.TableName} в {($"{table}" + ".csv")}");
+            Core.WriteLog($"Сохранение таблицы {table.TableName} в {table}.csv");
 
             DataTableCSVConverter converter = new DataTableCSVConverter(table);
             converter.SaveToFile("out\\" + table.TableName + ".csv");
@@ -363,7 +363,7 @@ namespace RenlaZo {
                 ((ZabotaSDK.IPlugin2) plugin).Finalization();
             }
 
-            Core.WriteLog("Экспорт закончен за " + (DateTime.Now.Subtract(StartWorkTime).TotalSeconds) + " сек.");
+            Core.WriteLog("Экспорт закончен за " + DateTime.Now.Subtract(StartWorkTime).TotalSeconds + " сек.");
         }
 
         /// <summary>

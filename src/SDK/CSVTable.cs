@@ -21,7 +21,6 @@ namespace RenlaZo.SDK
         public static string DefaultSaveDirectory = "out";
 
         public CSVTable()
-            : base()
         {
             _Columns = new List<string>();
             _Rows = new List<CSVRow>();
@@ -82,7 +81,7 @@ namespace RenlaZo.SDK
         /// <returns>Количество строк в таблице</returns>
         public int GetRowCount()
         {
-            return _Rows.Count<CSVRow>();
+            return _Rows.Count;
         }
 
         /// <summary>
@@ -93,21 +92,20 @@ namespace RenlaZo.SDK
         private string[] GetInQuotesData(string data, char spliter)
         {
             List<string> newLine = new List<string>();
-            string clone = (string)data.Clone();
             bool included = false;
             string s = "";
-            for(int i=0; i<clone.Length; i++)
+            for(int i=0; i<data.Length; i++)
             {
-                if (clone[i] == '\"')
+                if (data[i] == '\"')
                 {
                     included = !included;
                 }else
-                if ((clone[i] == spliter) && (!included))
+                if ((data[i] == spliter) && (!included))
                 {
                     newLine.Add(s);
                     s = "";
                 }else{
-                    s += clone[i];
+                    s += data[i];
                 }
             }
             if (s != "" || newLine.Count > 0)
@@ -163,7 +161,7 @@ namespace RenlaZo.SDK
                         // Values are stored under the header name as read; SaveToStream looks them
                         // up by the upper-cased name, so the row is expected to match names
                         // without regard to case.
-                        row.Add(col[i], (data[i]));
+                        row.Add(col[i], data[i]);
                     }
                 }
             }               
@@ -276,7 +274,6 @@ namespace RenlaZo.SDK
                     line += "'" + val + "'";
                 }
 
-                Encoding.ASCII.GetBytes(line);
                 sw.WriteLine(line);
             }
             sw.Flush();
@@ -319,10 +316,10 @@ namespace RenlaZo.SDK
         /// </summary>
         public bool SaveToFile(string fileName, bool append)
         {
-            System.IO.Directory.CreateDirectory(DefaultSaveDirectory);
+            Directory.CreateDirectory(DefaultSaveDirectory);
             fileName = DefaultSaveDirectory+"\\"+fileName;
 
-            using (FileStream fileStream = new FileStream(fileName, append ? System.IO.FileMode.Append : System.IO.FileMode.Create))
+            using (FileStream fileStream = new FileStream(fileName, append ? FileMode.Append : FileMode.Create))
             {
                 return SaveToStream(fileStream, ';');
             }

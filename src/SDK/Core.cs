@@ -221,7 +221,7 @@ namespace RenlaZo.SDK {
         /// value is wrapped in single quotes without escaping, and values are joined by ';'.
         /// </summary>
         public void WriteCSV(string name, List<List<string>> values) {
-            using (var sw = new StreamWriter(((string) Directory.GetCurrentDirectory()) + "\\Out\\" + name + ".csv",
+            using (var sw = new StreamWriter(Directory.GetCurrentDirectory() + "\\Out\\" + name + ".csv",
                 false, System.Text.Encoding.UTF8)) {
                 foreach (List<string> l in values) {
                     string line = "";

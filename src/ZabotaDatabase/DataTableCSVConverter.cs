@@ -81,7 +81,6 @@ namespace RenlaZo.ZabotaDatabase
                         line += "'" + val + "'";
                     }
 
-                    Encoding.ASCII.GetBytes(line);
                     sw.WriteLine(line);
                 }
                 sw.Flush();
@@ -95,7 +94,7 @@ namespace RenlaZo.ZabotaDatabase
         /// </summary>
         public bool SaveToFile(string fileName)
         {
-            return SaveToStream(new FileStream(fileName, System.IO.FileMode.Create), ';');
+            return SaveToStream(new FileStream(fileName, FileMode.Create), ';');
         }
     }
 }

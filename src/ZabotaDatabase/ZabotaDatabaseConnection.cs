@@ -221,9 +221,9 @@ namespace RenlaZo.ZabotaDatabase
                         string type2 = columnMap[columnName].DataType.Name;
                         string type1 = val.GetType().Name;
 
-                        if (!(type2.Equals(type1)))
+                        if (!type2.Equals(type1))
                         {
-                            val = (Convert.ChangeType(val, columnMap[columnName].DataType));
+                            val = Convert.ChangeType(val, columnMap[columnName].DataType);
                             if (r == 0) _Core.WriteLog(string.Format("Преобразование типов {0} в {1} столбца {2}", type1, type2, columnName));
                         }
 
@@ -240,14 +240,14 @@ namespace RenlaZo.ZabotaDatabase
                             DateTime dt = (DateTime)val; //проходим по дате
                             // Dates outside the SQL Server datetime range, 1753-01-01 to before
                             // 9999-12-31, are replaced by NULL instead of failing the bulk copy.
-                            if (dt < (new DateTime(1753, 1, 1)))
+                            if (dt < new DateTime(1753, 1, 1))
                             {
-                                val = System.DBNull.Value;
+                                val = DBNull.Value;
                             }
 
-                            if (dt >= (new DateTime(9999, 12, 31)))
+                            if (dt >= new DateTime(9999, 12, 31))
                             {
-                                val = System.DBNull.Value;
+                                val = DBNull.Value;
                             }
                         }
 

@@ -33,7 +33,6 @@ namespace RenlaZo.ZabotaDatabase
                     {
                         conn.Open();
 
-                        ZabotaDatabaseConfig ZDBConfig = ZabotaDatabaseConfig.GetInstance();
                         //получаем имя базы данных zabota
                         string ZabotaDatabaseName = _Core.GetSettingsValue("ZabotaDatabase", "Database", "");
 
