@@ -261,8 +261,8 @@ namespace RenlaZo.SDK
                                         val = el.ToString();
                                         // Carriage returns and line feeds become spaces so a value
                                         // can never split a record across lines.
-                                        val = val.Replace((char)13, (char)32);
-                                        val = val.Replace((char)10, (char)32);
+                                        val = val.Replace('\r', ' ');
+                                        val = val.Replace('\n', ' ');
                                     }
                                     else
                                     {

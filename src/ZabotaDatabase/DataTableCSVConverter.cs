@@ -65,11 +65,11 @@ namespace RenlaZo.ZabotaDatabase
                                         {
                                             val = el.ToString();
                                             //очищаем данные от двоичных символов, не читаемых форматом csv 
-                                            val = val.Replace((char)13, (char)32); //0x0D carriage return
-                                            val = val.Replace((char)10, (char)32);//0x0A  line feed (aka new line \n on Unix systems)
+                                            val = val.Replace('\r', ' ');
+                                            val = val.Replace('\n', ' ');
                                             // In addition to CSVTable, NUL characters are replaced
                                             // here as well.
-                                            val = val.Replace((char)0, (char)32);//0x00 NULL
+                                            val = val.Replace('\0', ' ');
                                         }
                                         else
                                         {
