@@ -27,7 +27,7 @@ namespace RenlaZo.ZabotaDatabase
             string dbn = core.GetSettingsValue("ZabotaDatabase", "Database", "");
             string user = core.GetSettingsValue("ZabotaDatabase", "Username", "");
             string pass = core.GetSettingsValue("ZabotaDatabase", "Password", "");
-            // The setting accessors are spelled GetSettttings with three t's on ICore and are used
+            // The setting accessors are spelled GetSetttings, with three t's, on ICore and are used
             // as such.
             bool useWinAuth = core.GetSetttingsBoolValue("ZabotaDatabase", "UseWinAuth", false);
             SqlConnectionStringBuilder constr = new SqlConnectionStringBuilder();
@@ -218,13 +218,13 @@ namespace RenlaZo.ZabotaDatabase
 
                     if (val != null && val != DBNull.Value)
                     {
-                        string type2 = columnMap[columnName].DataType.Name;
-                        string type1 = val.GetType().Name;
+                        string columnTypeName = columnMap[columnName].DataType.Name;
+                        string valueTypeName = val.GetType().Name;
 
-                        if (!type2.Equals(type1))
+                        if (!columnTypeName.Equals(valueTypeName))
                         {
                             val = Convert.ChangeType(val, columnMap[columnName].DataType);
-                            if (r == 0) _Core.WriteLog(string.Format("Преобразование типов {0} в {1} столбца {2}", type1, type2, columnName));
+                            if (r == 0) _Core.WriteLog(string.Format("Преобразование типов {0} в {1} столбца {2}", valueTypeName, columnTypeName, columnName));
                         }
 
                         if (val is string && columnMap[columnName].Length >= 0)

@@ -15,9 +15,9 @@ namespace RenlaZo.ZabotaDatabase
         private DateTime _OldShrinkDateTime = new DateTime(2020, 1, 1, 0, 0, 0);
 
         //создает объект класса ZabotaDatabaseShrinker
-        public ZabotaDatabaseShrinker(ICore Core)
+        public ZabotaDatabaseShrinker(ICore core)
         {
-            _Core = Core;
+            _Core = core;
             _AlreadyShrinked = false;
         }
 
