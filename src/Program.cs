@@ -232,8 +232,8 @@ namespace RenlaZo {
 
             string[] files = Directory.GetFiles(historyDir, "*.zip");
             foreach(string file in files) {
-                var lastWriteDate = File.GetCreationTime(file);
-                if(DateTime.Now.Subtract(lastWriteDate).TotalDays > 10) {
+                var creationDate = File.GetCreationTime(file);
+                if(DateTime.Now.Subtract(creationDate).TotalDays > 10) {
                     File.Delete(file);
                 }
             }

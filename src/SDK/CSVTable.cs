@@ -91,28 +91,28 @@ namespace RenlaZo.SDK
         /// </summary>
         private string[] GetInQuotesData(string data, char spliter)
         {
-            List<string> newLine = new List<string>();
-            bool included = false;
-            string s = "";
+            List<string> fields = new List<string>();
+            bool inQuotes = false;
+            string field = "";
             for(int i=0; i<data.Length; i++)
             {
                 if (data[i] == '\"')
                 {
-                    included = !included;
+                    inQuotes = !inQuotes;
                 }else
-                if ((data[i] == spliter) && (!included))
+                if ((data[i] == spliter) && (!inQuotes))
                 {
-                    newLine.Add(s);
-                    s = "";
+                    fields.Add(field);
+                    field = "";
                 }else{
-                    s += data[i];
+                    field += data[i];
                 }
             }
-            if (s != "" || newLine.Count > 0)
+            if (field != "" || fields.Count > 0)
             {
-                newLine.Add(s);
+                fields.Add(field);
             }
-            return newLine.ToArray();
+            return fields.ToArray();
         }
 
         /// <summary>
@@ -285,7 +285,7 @@ namespace RenlaZo.SDK
         /// </summary>
         /// <param name="source">Проверяемое значение</param>
         /// <returns>Дата</returns>
-        private DateTime? IsStringDateTime(string source)
+        private DateTime? ParseStringDateTime(string source)
         {
             // The hh pattern is the 12-hour clock, so hours above 12 do not parse with this
             // format.

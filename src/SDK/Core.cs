@@ -21,7 +21,7 @@ namespace RenlaZo.SDK {
         private IniFile _iniFile;
 
         //Файл журнала
-        private StreamWriter _logFile { get; set; }
+        private StreamWriter _logFile;
         private DateTime _logFileDate;
 
         /// <summary>
